@@ -99,9 +99,8 @@ namespace valdelin.ds
 		#region Helper methods
 		private string GetAppDir()
 		{
-			string appDir=Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.ToString());
-			Uri appDirUri = new System.Uri(appDir);
-			appDir=appDirUri.LocalPath;
+			// CodeBase is a URI: LocalPath turns it into a file path before its folder is taken.
+			string appDir=Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 			return appDir;
 		}
 		#endregion

@@ -273,6 +273,35 @@ namespace valdelin.ds
 		}
 		#endregion
 
+		#region Start
+		/// <summary>
+		/// Start of archiver, run daily by the scheduled task: archives all unarchived test results
+		/// of the source database named in the config file into a new database on the same server,
+		/// once the source has reached MaxDbSizeInMB.
+		/// </summary>
+		/// <returns>0 on success, 1 on failure.</returns>
+		internal static int Main()
+		{
+			try
+			{
+				using(archive archiver = new archive(readFromConfigFile("SourceServer"), readFromConfigFile("SourceDatabase")))
+				{
+					archiver.destinationServer = archiver.sourceServer;
+					archiver.destinationDatabase = archiver.sourceDatabase + "_" + Guid.NewGuid().ToString();
+					archiver.Connect();
+					archiver.ArchiveAllTestResults(false, false);
+					archiver.Disconnect();
+				}
+				return 0;
+			}
+			catch(Exception e)
+			{
+				Console.WriteLine("{0}\n{1}.{2}\n{3}", e.Message, e.Source, e.TargetSite, e.StackTrace);
+				return 1;
+			}
+		}
+		#endregion
+
 		#region Configuration Settings
 		/// <summary>
 		/// Gets or sets maximum allowed source database size.
@@ -315,13 +344,11 @@ namespace valdelin.ds
 			}
 		}
 
-		private string getCfgFileName()
+		private static string getCfgFileName()
 		{
-			// CodeBase is a URI, so the path is built next to the executing assembly in URI form,
-			// then LocalPath turns it into a file path. The working directory plays no part.
-			string cfgFile=Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.ToString()), CFG_FILE_NAME);
-			Uri cfgFileUri = new System.Uri(cfgFile);
-			cfgFile=cfgFileUri.LocalPath;
+			// CodeBase is a URI: LocalPath turns it into a file path first, and the config file is
+			// next to the executing assembly. The working directory plays no part.
+			string cfgFile=Path.Combine(Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), CFG_FILE_NAME);
 			
 			return cfgFile;
 		}
@@ -387,7 +414,7 @@ namespace valdelin.ds
 			// Set cfg file's read-only attribute
 			if(attrWasSet) File.SetAttributes(cfgFile, File.GetAttributes(cfgFile) | FileAttributes.ReadOnly);
 		}
-		private string readFromConfigFile(string i_setting)
+		private static string readFromConfigFile(string i_setting)
 		{
 			string cfgFile = getCfgFileName();
 			
