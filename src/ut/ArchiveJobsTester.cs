@@ -14,7 +14,7 @@ namespace valdelin.ds.ut
 	[TestFixture]
 	public class ArchiveJobsTester
 	{
-		[TearDown]
+		[TearDown()]
 		public void Dispose()
 		{
 			if(m_archiver != null)
@@ -25,7 +25,7 @@ namespace valdelin.ds.ut
 			}
 		}
 
-		[Test]
+		[Test()]
 		public void ArchiveOneTestResult()
 		{
 			Open("one", 1, 2);
@@ -53,7 +53,7 @@ namespace valdelin.ds.ut
 			Assert.AreEqual(string.Empty, m_archiver.RestoreTestResult(2));
 		}
 
-		[Test]
+		[Test()]
 		public void CopyOnly()
 		{
 			Open("copy", 1);
@@ -66,7 +66,7 @@ namespace valdelin.ds.ut
 			Assert.AreEqual(string.Empty, m_archiver.RestoreTestResult(1));
 		}
 
-		[Test]
+		[Test()]
 		public void ArchiveAllTestResults()
 		{
 			Open("all", 1, 2);
@@ -77,7 +77,7 @@ namespace valdelin.ds.ut
 			Assert.AreEqual(0, m_archiver.GetUnarchivedTestResultIds().Count);
 		}
 
-		[Test]
+		[Test()]
 		public void DeferredArchiving()
 		{
 			Open("deferred", 1);
@@ -99,7 +99,7 @@ namespace valdelin.ds.ut
 			}
 		}
 
-		[Test]
+		[Test()]
 		public void SingleUserMode()
 		{
 			Open("single", 1);
@@ -114,7 +114,7 @@ namespace valdelin.ds.ut
 			}
 		}
 
-		[Test]
+		[Test()]
 		public void TimeOfDayForArchivingData()
 		{
 			m_archiver = new archive(SetUp.SERVER, "valdelinDb_2_B");
@@ -136,7 +136,7 @@ namespace valdelin.ds.ut
 			}
 		}
 
-		[Test]
+		[Test()]
 		public void Start()
 		{
 			// Main's own connection must be the only one for single user mode.

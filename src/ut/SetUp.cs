@@ -12,7 +12,7 @@ namespace valdelin.ds.ut
 	[SetUpFixture]
 	public class SetUp
 	{
-		[OneTimeSetUp]
+		[OneTimeSetUp()]
 		public void Init()
 		{
 			Environment.SetEnvironmentVariable("SQLDMO_DATA", m_folder);
@@ -21,7 +21,7 @@ namespace valdelin.ds.ut
 			MakeSourceDb("valdelinDb_2_B", 1, 2, 3);
 		}
 
-		[OneTimeTearDown]
+		[OneTimeTearDown()]
 		public void Dispose()
 		{
 			Directory.Delete(m_folder, true);
