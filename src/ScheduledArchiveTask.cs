@@ -129,18 +129,26 @@ namespace valdelin.ds
 			Task t = null;
 			try
 			{
-				// If the name already exists, CreateTask throws ArgumentException and t stays
-				// null, so ConfigureTask skips it and the existing task keeps its settings. Update
-				// is the path that rewrites an existing task.
+				// If the name already exists, CreateTask throws ArgumentException and the existing
+				// task is opened instead, so ConfigureTask gives it the current settings.
 				t = m_tasks.CreateTask(TaskName);
 				Console.WriteLine("Created {0} Task", TaskName);
 			}
 			catch(ArgumentException)
 			{
 				Console.WriteLine("Task {0} already exists", TaskName);
+				t = m_tasks.OpenTask(TaskName);
 			}
-			ConfigureTask(ref t);
-			Console.WriteLine("Configured {0} Task", TaskName);
+			try
+			{
+				ConfigureTask(ref t);
+				Console.WriteLine("Configured {0} Task", TaskName);
+			}
+			finally
+			{
+				// The task handle is closed whether or not configuring succeeded.
+				t.Close();
+			}
 		}
 		private void ConfigureTask(ref Task i_task)
 		{

@@ -338,8 +338,8 @@ namespace valdelin.ds
 				writeToConfigFile("ArchiveHour", value.hour.ToString());
 				writeToConfigFile("ArchiveMinute", value.minute.ToString());
 				
-				// Saving a new time also creates the scheduled task; an empty name makes it use
-				// the default task name.
+				// Saving a new time also creates or updates the scheduled task; an empty name
+				// makes it use the default task name.
 				scheduleArchiving(String.Empty, value.hour, value.minute);
 			}
 		}
@@ -362,7 +362,7 @@ namespace valdelin.ds
 		}
 		private void scheduleArchiving(string i_taskName, short i_hour, short i_minute)
 		{
-			ScheduledArchiveTask	scheduledTask = new ScheduledArchiveTask();
+			using ScheduledArchiveTask	scheduledTask = new ScheduledArchiveTask();
 			
 			// An empty name keeps the default name set by ScheduledArchiveTask; a null name throws
 			// here.
@@ -376,7 +376,7 @@ namespace valdelin.ds
 		}
 		internal void DeleteScheduledTask(string i_taskName)
 		{
-			ScheduledArchiveTask	scheduledTask = new ScheduledArchiveTask();
+			using ScheduledArchiveTask	scheduledTask = new ScheduledArchiveTask();
 			
 			if(i_taskName.Length > 0)
 			{

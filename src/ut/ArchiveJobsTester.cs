@@ -128,6 +128,13 @@ namespace valdelin.ds.ut
 				Assert.AreEqual(2, trigger.StartHour);
 				Assert.AreEqual(30, trigger.StartMinute);
 				Assert.AreEqual(1, trigger.DaysInterval);
+
+				// A new time replaces the schedule of the task that exists by now.
+				m_archiver.TimeOfDayForArchivingData = new archive.ArchiveTimeOfDay(3, 45);
+				Task task = new ScheduledTasks().OpenTask("Archive_Ixlevik_DataStore");
+				Assert.AreEqual(1, task.Triggers.Count);
+				Assert.AreEqual(3, task.Triggers[0].StartHour);
+				Assert.AreEqual(45, task.Triggers[0].StartMinute);
 			}
 			finally
 			{
