@@ -108,7 +108,7 @@ namespace valdelin.ds
                 ArrayList tableCollection = new ArrayList();
 
                 Database dmoDatabase = 
-                    (Database) m_connection.Databases.Item( sourceDatabase, m_connection );
+                    m_connection.Databases.Item( sourceDatabase, m_connection );
 
                 foreach ( Table table in dmoDatabase.Tables )
                 {
@@ -128,10 +128,8 @@ namespace valdelin.ds
 
             try
             {
-                string output1 = string.Empty;
-
                 dmoSourceDatabase = 
-                    (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+                    m_connection.Databases.Item( sourceDatabase, m_connection );
 
                 Transfer2 dmoTransfer = new Transfer2Class();
 
@@ -180,11 +178,11 @@ namespace valdelin.ds
                 Console.WriteLine("DestServer = {0}", dmoTransfer.DestServer);
                 Console.WriteLine("DestDatabase = {0}", dmoTransfer.DestDatabase);
                 
-                output1 = destDatabase + ".sql";
+                string scriptFile = destDatabase + ".sql";
 
-                if (File.Exists(output1))
+                if (File.Exists(scriptFile))
                 {
-                    File.Delete(output1);
+                    File.Delete(scriptFile);
                 }
 
                 // The destination database is added on the connected server before the transfer,
@@ -193,7 +191,7 @@ namespace valdelin.ds
                 dmoDestinationDatabase.Name = destDatabase;
                 m_connection.Databases.Add( dmoDestinationDatabase );
 
-                dmoSourceDatabase.Transfer( (Transfer2Class) dmoTransfer );
+                dmoSourceDatabase.Transfer( dmoTransfer );
 
                 StringBuilder strSql = new StringBuilder();
 
@@ -260,10 +258,8 @@ namespace valdelin.ds
 
         public int GetDbSize()
         {
-            Database2 dmoSourceDatabase = null;
-
-            dmoSourceDatabase = 
-                (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+            Database2 dmoSourceDatabase = 
+                m_connection.Databases.Item( sourceDatabase, m_connection );
 
             return dmoSourceDatabase.Size;
         }
@@ -274,10 +270,8 @@ namespace valdelin.ds
         /// </summary>
         public void ToggleSingleUserMode( bool i_mode )
         {
-            Database2 dmoSourceDatabase = null;
-
-            dmoSourceDatabase = 
-                (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+            Database2 dmoSourceDatabase = 
+                m_connection.Databases.Item( sourceDatabase, m_connection );
 
             try
             {
@@ -720,11 +714,11 @@ namespace valdelin.ds
             try
             {
                 dmoSourceDatabase = 
-                    (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+                    m_connection.Databases.Item( sourceDatabase, m_connection );
 
                 strSql = "Select TestResultId From TestResult Where IsArchived = 0";
 
-                QueryResults results = (QueryResults)dmoSourceDatabase.ExecuteWithResults( strSql, 0 );
+                QueryResults results = dmoSourceDatabase.ExecuteWithResults( strSql, 0 );
 
                 ids = new ArrayList();
                 // QueryResults rows and columns are indexed from 1. The list is empty when no test
@@ -757,13 +751,13 @@ namespace valdelin.ds
             try
             {
                 dmoSourceDatabase = 
-                    (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+                    m_connection.Databases.Item( sourceDatabase, m_connection );
 
                 // Min without GROUP BY yields one row even when nothing matches. testResultId
                 // stays 0 only if the query returns no rows.
                 strSql = "Select Min(TestResultId) From TestResult Where IsArchived = 0";
 
-                QueryResults results = (QueryResults)dmoSourceDatabase.ExecuteWithResults( strSql, 0 );
+                QueryResults results = dmoSourceDatabase.ExecuteWithResults( strSql, 0 );
 
                 if ( 0 < results.Rows )
                 {
@@ -801,9 +795,9 @@ namespace valdelin.ds
             strSql.Append( i_testResultId );
 
             Database2 dmoSourceDatabase = 
-                (Database2) m_connection.Databases.Item( sourceDatabase, m_connection );
+                m_connection.Databases.Item( sourceDatabase, m_connection );
 
-            QueryResults results = (QueryResults)
+            QueryResults results = 
                 dmoSourceDatabase.ExecuteWithResults( strSql.ToString(), 0 );
 
             if ( 0 < results.Rows )
@@ -844,9 +838,9 @@ namespace valdelin.ds
             strSql.Append( EscapeIdentifier( i_dbName ) );
             strSql.Append( @"].[dbo].[SchemaVersions] as v2 )" );
 
-            Database2 dmoSourceDatabase = (Database2) m_connection.Databases.Item( i_dbName, m_connection );
+            Database2 dmoSourceDatabase = m_connection.Databases.Item( i_dbName, m_connection );
 
-            QueryResults results = (QueryResults)
+            QueryResults results = 
                 dmoSourceDatabase.ExecuteWithResults( strSql.ToString(), 0 );
 
             if ( 0 < results.Rows )

@@ -100,8 +100,7 @@ namespace valdelin.ds
 		private string GetAppDir()
 		{
 			// CodeBase is a URI: LocalPath turns it into a file path before its folder is taken.
-			string appDir=Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
-			return appDir;
+			return Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 		}
 		#endregion
 		#region Public methods

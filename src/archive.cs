@@ -348,9 +348,7 @@ namespace valdelin.ds
 		{
 			// CodeBase is a URI: LocalPath turns it into a file path first, and the config file is
 			// next to the executing assembly. The working directory plays no part.
-			string cfgFile=Path.Combine(Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), CFG_FILE_NAME);
-			
-			return cfgFile;
+			return Path.Combine(Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), CFG_FILE_NAME);
 		}
 		#endregion
 		
