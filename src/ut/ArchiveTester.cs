@@ -102,7 +102,7 @@ namespace valdelin.ds.ut
 		[Test()]
 		public void ScheduleArchiving() 
 		{
-			System.String strArchiveTaskName = "UnitTest_valdelin.ds.ut.ArhiveTester";
+			System.String strArchiveTaskName = "UnitTest_valdelin.ds.ut.ArchiveTester";
 			// The task is deleted right after it is created, so the fixed name can be reused on
 			// the next run.
 			m_archiver.ScheduleArchiving( strArchiveTaskName );

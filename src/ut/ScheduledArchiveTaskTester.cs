@@ -5,7 +5,7 @@ using valdelin.ds;
 namespace valdelin.ds.ut
 {
 	[TestFixture]
-	public class ScheduledArchiveTask
+	public class ScheduledArchiveTaskTester
 	{
 		[TestFixtureSetUp()]
 		public void Init() 

@@ -8,11 +8,12 @@ using TaskScheduler;
 namespace valdelin.ds.ut
 {
 	/// <summary>
-	/// Each job through archive, each test on a source database of its own, checked by what it
-	/// leaves in the source and destination databases, the config file and the scheduled task.
+	/// Each operation of archive run end to end, each test on a source database of its own,
+	/// checked by what it leaves in the source and destination databases, the config file and the
+	/// scheduled task.
 	/// </summary>
 	[TestFixture]
-	public class ArchiveJobsTester
+	public class ArchiveOperationsTester
 	{
 		[TearDown()]
 		public void Dispose()
